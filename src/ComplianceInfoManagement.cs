@@ -127,9 +127,7 @@ namespace Encore.BL.ComplianceInformation
             if (results.IsValid)
             {
                
-                // Unlike InsertComplianceVICData, this path does not set CreatedByPersonID from
-                // the current identity. The value supplied by the caller is stored.
-                PerformInsertOfComplianceVICData(complianceVICdata);
+                InsertComplianceVICData(complianceVICdata);
             }
 
             return results;
