@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using Microsoft.Data.Sqlite;
 using Encore.BL.ComplianceInformation;
 using Encore.DataContainers.Security;
+using Encore.MediaController.Common;
 using Encore.SqlServer;
 using Xunit;
 
@@ -60,6 +62,24 @@ namespace Encore.BL.ComplianceInformation.Tests
         protected static long Count(string sql, params object[] values)
         {
             return (long)Sql("SELECT COUNT(*) " + sql, values);
+        }
+
+        /// <summary>
+        /// Puts a reader with its media.txt into the media folder and returns it as the library lists it
+        /// </summary>
+        protected MediaDescriptor Reader(string mediaId, string transport)
+        {
+            Directory.CreateDirectory(Path.Combine(MediaFolder, mediaId));
+            File.WriteAllText(MediaFile(mediaId, "media.txt"),
+                "TransportMedia=" + transport + "\nDeviceSN=SN-" + mediaId + "\nDeviceModel=M1\nDeviceFirmwareVersion=2.1\n");
+            List<MediaDescriptor> media;
+            Cim.WhatMediaReadersArePresent(out media);
+            return media.Find(m => m.MediaID == mediaId);
+        }
+
+        protected string MediaFile(string mediaId, string name)
+        {
+            return Path.Combine(MediaFolder, mediaId, name);
         }
 
         protected static void EnableHL7(bool onlyActiveOrders, bool pollForPrescriptions, bool pollForComplianceData, string resultsTrigger)
