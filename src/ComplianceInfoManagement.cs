@@ -713,9 +713,7 @@ namespace Encore.BL.ComplianceInformation
             int activeOrder = hL7DataAccess.GetActiveOrder(toPatientId);
             bool activeOrderExists = (activeOrder > 0 ? true : false);
 
-            // This comparison is case-sensitive, so a ResultsTrigger differing from "com" only by
-            // case behaves differently here than after a download.
-            if ((!hl7Settings.OnlyActiveOrders || activeOrderExists) && hl7Settings.PollForPrescriptions && (string.Compare(hl7Settings.ResultsTrigger, "com") == 0))
+            if ((!hl7Settings.OnlyActiveOrders || activeOrderExists) && hl7Settings.PollForPrescriptions && (string.Compare(hl7Settings.ResultsTrigger, "com", true) == 0))
             {
                 EnsureCurrentDeviceRxPendingForHL7(toPatientId);
             }
