@@ -12,7 +12,7 @@ namespace Encore.Logger
         /// </summary>
         public static void LogError(string message, System.Exception e, Type type)
         {
-            Console.Error.WriteLine("ERROR " + type + ": " + message + ": " + e);
+            Console.Error.WriteLine("ERROR " + type + ": " + message + ": " + e.GetType() + ": " + e.Message.Replace(Environment.NewLine, " "));
         }
     }
 }
