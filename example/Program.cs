@@ -19,12 +19,13 @@ using (SqliteConnection connection = new SqliteConnection("Data Source=" + (Envi
     SqliteCommand command = connection.CreateCommand();
     command.CommandText = "INSERT OR IGNORE INTO Office (OfficeID, TimeZoneOffset) VALUES (@office, @offset);" +
         "INSERT OR IGNORE INTO Patient (PatientID, GUID, OfficeID) VALUES (@patient, @guid, @office);" +
-        "INSERT OR IGNORE INTO HL7Settings (CompanyID, HL7Enabled, PollForComplianceData, ResultsTrigger) VALUES (@company, 1, 1, @trigger)";
+        "INSERT OR IGNORE INTO HL7Settings (CompanyID, HL7Enabled, PollForComplianceData, ResultsTrigger) VALUES (@company, @enabled, @enabled, @trigger)";
     command.Parameters.AddWithValue("@office", 1);
     command.Parameters.AddWithValue("@offset", -5.0);
     command.Parameters.AddWithValue("@patient", 1);
     command.Parameters.AddWithValue("@guid", Guid.NewGuid().ToString());
     command.Parameters.AddWithValue("@company", 1);
+    command.Parameters.AddWithValue("@enabled", true);
     command.Parameters.AddWithValue("@trigger", "com");
     command.ExecuteNonQuery();
 }

@@ -26,6 +26,7 @@ namespace Encore.MediaController
             _root = root;
         }
 
+        # region Public Methods
         /// <summary>
         /// Connects to the service; throws EncoreNetException when it is not running
         /// </summary>
@@ -186,7 +187,9 @@ namespace Encore.MediaController
             }
             return MediaControllerStatus.MC_OK;
         }
+        # endregion
 
+        # region Private Methods
         private string Folder(string mediaId)
         {
             string folder = Path.Combine(_root, mediaId ?? "");
@@ -218,9 +221,12 @@ namespace Encore.MediaController
             }
             return values;
         }
+        # endregion
 
+        # region Member Constants
         private const string IMAGE_FILE = "image.bin";
         private const string PROPERTIES_FILE = "properties.txt";
         private const string INITIALIZED_FILE = "initialized.txt";
+        # endregion
     }
 }

@@ -38,8 +38,8 @@ namespace Encore.BL.ComplianceInformation.Tests
             File.WriteAllBytes(MediaFile("r1", "MC_MSDDATA.log"), new byte[] { 9, 0, 0, 0, 42 });
             Assert.Equal(MediaControllerStatus.MC_OK, Cim.DownloadTherapyData(device, PatientA, out _status, out _interactionId));
             Assert.Equal(DeviceDataUploadStatus.NewDataImported, _status);
-            Assert.Equal(1, Count("FROM Interaction WHERE InteractionID = @p0 AND InteractionType = 'UDF' AND DeviceSN = @p1 AND DeviceModel = @p2 " +
-                "AND DeviceFirmwareVersion = @p3 AND AppSessionID = @p4", _interactionId, "SN-r1", "M1", "2.1", 9));
+            Assert.Equal(1, Count("FROM Interaction WHERE InteractionID = @p0 AND InteractionType = @p5 AND DeviceSN = @p1 AND DeviceModel = @p2 " +
+                "AND DeviceFirmwareVersion = @p3 AND AppSessionID = @p4", _interactionId, "SN-r1", "M1", "2.1", 9, "UDF"));
 
             Cim.DownloadTherapyData(device, PatientA, out _status, out _interactionId);
             Assert.Equal(DeviceDataUploadStatus.NoData, _status);

@@ -29,8 +29,8 @@ namespace Encore.BL.ComplianceInformation.Tests
             Assert.Equal(InteractionDate, DateTime.Parse((string)Sql("SELECT LastInteractionDate FROM PatientSummary WHERE PatientID = @p0", PatientB)));
             string toNote = string.Format("<EncorePro2> Interaction reassignment to #PATNAME. Interaction date {0}.", new DateTime(2026, 3, 1));
             string fromNote = string.Format("<EncorePro2> Interaction reassignment from #PATNAME. Interaction date {0}.", new DateTime(2026, 2, 28));
-            Assert.Equal(1, Count("FROM ClinicianNote WHERE PatientID = @p0 AND PersonID = @p1 AND NoteType = 'COMPLIANCE' AND NoteText = @p2", PatientB, UserId, toNote));
-            Assert.Equal(1, Count("FROM ClinicianNote WHERE PatientID = @p0 AND PersonID = @p1 AND NoteType = 'COMPLIANCE' AND NoteText = @p2", PatientA, UserId, fromNote));
+            Assert.Equal(1, Count("FROM ClinicianNote WHERE PatientID = @p0 AND PersonID = @p1 AND NoteType = @p3 AND NoteText = @p2", PatientB, UserId, toNote, "COMPLIANCE"));
+            Assert.Equal(1, Count("FROM ClinicianNote WHERE PatientID = @p0 AND PersonID = @p1 AND NoteType = @p3 AND NoteText = @p2", PatientA, UserId, fromNote, "COMPLIANCE"));
             Assert.True(IsPending(moved));
             Assert.True(IsPending(deviceRx));
 

@@ -14,7 +14,7 @@ using Xunit;
 namespace Encore.BL.ComplianceInformation.Tests
 {
     /// <summary>
-    /// A temporary SQLite database with two patients in offices at UTC-5 and UTC+3, a temporary
+    /// A temporary SQLite database with two patients, each in an office of its id, at UTC-5 and UTC+3, a temporary
     /// media folder, and a signed-in user 7 of company 3.
     /// </summary>
     public abstract class TestDatabase
@@ -31,8 +31,8 @@ namespace Encore.BL.ComplianceInformation.Tests
             MediaFolder = Directory.CreateDirectory(Path.Combine(folder, "media")).FullName;
             Environment.SetEnvironmentVariable("ENCORE_MEDIA", MediaFolder);
             new PatientDataAccess().PatientExists(0); // the first connection creates the tables
-            Sql("INSERT INTO Office (OfficeID, TimeZoneOffset) VALUES (1, @p0), (2, @p1)", -5.0, 3.0);
-            Sql("INSERT INTO Patient (PatientID, GUID, OfficeID) VALUES (@p0, @p1, 1), (@p2, @p3, 2)", PatientA, GuidA.ToString(), PatientB, GuidB.ToString());
+            Sql("INSERT INTO Office (OfficeID, TimeZoneOffset) VALUES (@p0, @p1), (@p2, @p3)", PatientA, -5.0, PatientB, 3.0);
+            Sql("INSERT INTO Patient (PatientID, GUID, OfficeID) VALUES (@p0, @p1, @p0), (@p2, @p3, @p2)", PatientA, GuidA.ToString(), PatientB, GuidB.ToString());
             EncoreIdentity identity = new EncoreIdentity();
             identity.UserId = UserId;
             identity.CompanyId = CompanyId;
@@ -84,13 +84,13 @@ namespace Encore.BL.ComplianceInformation.Tests
 
         protected static void EnableHL7(bool onlyActiveOrders, bool pollForPrescriptions, bool pollForComplianceData, string resultsTrigger)
         {
-            Sql("INSERT OR REPLACE INTO HL7Settings VALUES (@p0, 1, @p1, @p2, @p3, @p4)",
-                CompanyId, onlyActiveOrders, pollForPrescriptions, pollForComplianceData, resultsTrigger);
+            Sql("INSERT OR REPLACE INTO HL7Settings VALUES (@p0, @p5, @p1, @p2, @p3, @p4)",
+                CompanyId, onlyActiveOrders, pollForPrescriptions, pollForComplianceData, resultsTrigger, true);
         }
 
         protected static bool IsPending(long interactionId)
         {
-            return Count("FROM HL7Interaction WHERE InteractionID = @p0 AND Status = 'PENDING'", interactionId) == 1;
+            return Count("FROM HL7Interaction WHERE InteractionID = @p0 AND Status = @p1", interactionId, "PENDING") == 1;
         }
     }
 }

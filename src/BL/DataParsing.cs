@@ -13,6 +13,7 @@ namespace Encore.BL.DataParsing
     /// </summary>
     public static class DataStore
     {
+        # region Public Methods
         /// <summary>
         /// Stores a smart card image as a new interaction, unless the patient already has that image
         /// </summary>
@@ -85,10 +86,13 @@ namespace Encore.BL.DataParsing
             }
             return true;
         }
+        # endregion
 
+        # region Private Methods
         private static IPatientTherapyDataDataAccess TherapyDataAccess()
         {
             return (IPatientTherapyDataDataAccess)DIContext.GetObject("PatientTherapyDataDataAccess");
         }
+        # endregion
     }
 }

@@ -12,6 +12,7 @@ namespace Obtedex.HL7.HL7Encore.DAL
     /// </summary>
     public class HL7DataAccess : IHL7DataAccess
     {
+        # region Public Methods
         public HL7Settings GetHL7Settings(int companyId)
         {
             return Database.Execute(
@@ -37,7 +38,7 @@ namespace Obtedex.HL7.HL7Encore.DAL
         public int GetActiveOrder(int patientId)
         {
             return Convert.ToInt32(Database.Scalar(
-                "SELECT OrderID FROM HL7Order WHERE PatientID = @p0 AND Active = 1 ORDER BY OrderID DESC LIMIT 1", patientId));
+                "SELECT OrderID FROM HL7Order WHERE PatientID = @p0 AND Active = @p1 ORDER BY OrderID DESC LIMIT 1", patientId, true));
         }
 
         public void MarkInteractionAsPending(int interactionId)
@@ -62,13 +63,18 @@ namespace Obtedex.HL7.HL7Encore.DAL
                 "(SELECT InteractionID FROM Interaction WHERE PatientID = @p1 AND InteractionType = @p2)",
                 STATUS_PENDING, patientId, PatientTherapyDataDataAccess.INTERACTION_TYPE_DEVICE_RX);
         }
+        # endregion
 
+        # region Private Methods
         private static void SetStatus(int interactionId, string status)
         {
             Database.NonQuery("INSERT OR REPLACE INTO HL7Interaction (InteractionID, Status) VALUES (@p0, @p1)", interactionId, status);
         }
+        # endregion
 
+        # region Member Constants
         private const string STATUS_PENDING = "PENDING";
         private const string STATUS_SENT = "SENT";
+        # endregion
     }
 }

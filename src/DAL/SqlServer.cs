@@ -140,6 +140,7 @@ namespace Encore.SqlServer
     /// </summary>
     public class PatientTherapyDataDataAccess : IPatientTherapyDataDataAccess
     {
+        # region Public Methods
         public void InsertPhoneInData(PhoneInComplianceInteractionData picd)
         {
             picd.InteractionID = InsertInteraction(picd.PatientID, INTERACTION_TYPE_PHONE_IN, picd.CreatedByPersonID);
@@ -208,18 +209,23 @@ namespace Encore.SqlServer
                 "INSERT INTO PatientSummary (PatientID, LastInteractionDate) SELECT @p0, MAX(InteractionDate) FROM Interaction WHERE PatientID = @p0 " +
                 "ON CONFLICT (PatientID) DO UPDATE SET LastInteractionDate = excluded.LastInteractionDate", patientId);
         }
+        # endregion
 
+        # region Private Methods
         private static int InsertInteraction(int patientId, string interactionType, int createdByPersonId)
         {
             return Convert.ToInt32(Database.Scalar(
                 "INSERT INTO Interaction (PatientID, InteractionType, CreatedByPersonID, InteractionDate) VALUES (@p0, @p1, @p2, @p3) RETURNING InteractionID",
                 patientId, interactionType, createdByPersonId, DateTime.UtcNow));
         }
+        # endregion
 
+        # region Member Constants
         // InteractionType of the interactions that are not read from media
         internal const string INTERACTION_TYPE_PHONE_IN = "PHONEIN";
         internal const string INTERACTION_TYPE_VIC = "VIC";
         internal const string INTERACTION_TYPE_DEVICE_RX = "DEVICERX";
+        # endregion
     }
 
     /// <summary>
