@@ -14,9 +14,9 @@ using Encore.MediaController.Common;
 // The library creates the tables when it first opens the database.
 ((IPatientDataAccess)DIContext.GetObject("PatientDataAccess")).PatientExists(1);
 using (SqliteConnection connection = new SqliteConnection("Data Source=" + (Environment.GetEnvironmentVariable("ENCORE_DB") ?? "Encore.db")))
+using (SqliteCommand command = connection.CreateCommand())
 {
     connection.Open();
-    SqliteCommand command = connection.CreateCommand();
     command.CommandText = "INSERT OR IGNORE INTO Office (OfficeID, TimeZoneOffset) VALUES (@office, @offset);" +
         "INSERT OR IGNORE INTO Patient (PatientID, GUID, OfficeID) VALUES (@patient, @guid, @office);" +
         "INSERT OR IGNORE INTO HL7Settings (CompanyID, HL7Enabled, PollForComplianceData, ResultsTrigger) VALUES (@company, @enabled, @enabled, @trigger)";
