@@ -374,6 +374,9 @@ namespace Encore.BL.ComplianceInformation
                 catch (System.Exception e)
                 {
                     tr.RollbackTransaction();
+                    result = MediaControllerStatus.MC_COMMUNICATION_ERROR;
+                    scus = DeviceDataUploadStatus.NoData;
+                    interactionId = 0;
                     Log.LogError("Error downloading therapy data", e, MethodBase.GetCurrentMethod().DeclaringType);
                 }
             }

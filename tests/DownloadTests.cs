@@ -70,12 +70,15 @@ namespace Encore.BL.ComplianceInformation.Tests
             MediaDescriptor device = Reader("r1", "UDF");
             File.WriteAllBytes(MediaFile("r1", "MC_MSDDATA.log"), new byte[] { 9, 0, 0, 0 });
             File.WriteAllText(MediaFile("r1", "properties.txt"), "USAGE_HOURS=1\n");
+            MediaDescriptor card = Reader("r2", "SC");
+            File.WriteAllBytes(MediaFile("r2", "image.bin"), new byte[] { 5 });
             StringWriter log = new StringWriter();
             TextWriter standardError = Console.Error;
             Console.SetError(log);
             try
             {
                 Assert.NotEqual(MediaControllerStatus.MC_OK, Cim.DownloadTherapyData(device, 404, out _status, out _interactionId));
+                Assert.NotEqual(MediaControllerStatus.MC_OK, Cim.DownloadTherapyData(card, 404, out _status, out _interactionId));
             }
             finally
             {
