@@ -178,7 +178,7 @@ namespace Encore.BL.ComplianceInformation
                 return result;
             }
 
-            result = mc.WhatMediaReadersArePresent(out currentAvaliableMedia); ;
+            result = mc.WhatMediaReadersArePresent(out currentAvaliableMedia);
             return result;
         }
 
@@ -465,8 +465,7 @@ namespace Encore.BL.ComplianceInformation
                 try
                 {
                     MediaController.MediaController mc = MediaController.MediaController.Factory();
-                    MediaControllerStatus result = mc.EraseLastUsedDevice(mediaDescriptor.MediaID);
-                    return result;
+                    return mc.EraseLastUsedDevice(mediaDescriptor.MediaID);
                 }
                 catch (EncoreNetException en)
                 {
@@ -568,8 +567,8 @@ namespace Encore.BL.ComplianceInformation
                 double fromPatientTimezoneOffset = of.GetTzOffsetByPatient(fromPatientId).TimeZoneOffset;
                 DateTime interactionDate = Utilities.Utility.ToLocalTime(UnlocalizedInteractionDate, tofromPatientTimezoneOffset);
                 DateTime interactionDateForFromPatient = Utilities.Utility.ToLocalTime(UnlocalizedInteractionDate, fromPatientTimezoneOffset);
-                string frompatientname = Properties.Resources.EncorePro2_InteractionReassignFromPatientNote.ToString();
-                string topatientname = Properties.Resources.EncorePro2_InteractionReassignToPatientNote.ToString();
+                string frompatientname = Properties.Resources.EncorePro2_InteractionReassignFromPatientNote;
+                string topatientname = Properties.Resources.EncorePro2_InteractionReassignToPatientNote;
                 // Only {0} is filled, with the date part of the local interaction time. Any other
                 // text in the resource template, such as #PATNAME, is stored as written.
                 string notetext = string.Format(topatientname, interactionDate.Date);
@@ -680,7 +679,7 @@ namespace Encore.BL.ComplianceInformation
             {
                 int activeOrder = hl7DataAccess.GetActiveOrder(patientID);
                 // Any order id above zero counts as an active order. Zero or negative means none.
-                bool activeOrderExists = (activeOrder > 0 ? true : false);
+                bool activeOrderExists = activeOrder > 0;
 
                 //poll for prescriptions default setting is off so if it is on we need to make sure we populte device rx interactions.
                 if ((!hl7Settings.OnlyActiveOrders || activeOrderExists) && hl7Settings.PollForPrescriptions && string.Compare(hl7Settings.ResultsTrigger, "com", true) == 0)
@@ -714,7 +713,7 @@ namespace Encore.BL.ComplianceInformation
                 return; //if hl7 is not enabled for this company there is no point to continuing
 
             int activeOrder = hL7DataAccess.GetActiveOrder(toPatientId);
-            bool activeOrderExists = (activeOrder > 0 ? true : false);
+            bool activeOrderExists = activeOrder > 0;
 
             if ((!hl7Settings.OnlyActiveOrders || activeOrderExists) && hl7Settings.PollForPrescriptions && (string.Compare(hl7Settings.ResultsTrigger, "com", true) == 0))
             {
