@@ -186,7 +186,7 @@ namespace Encore.BL.ComplianceInformation
         /// <summary>
         /// Wrapper for MediaController method IsMediaEmpty 
         /// </summary>
-        /// <param name="transportMedia"></param>
+        /// <param name="mediaDescriptor"></param>
         /// <param name="isEmpty"></param>
         /// <returns>MediaControllerStatus</returns>
         public MediaControllerStatus IsMediaEmpty(MediaDescriptor mediaDescriptor, out bool isEmpty)
@@ -454,7 +454,7 @@ namespace Encore.BL.ComplianceInformation
         /// <summary>
         /// Wrapper for MediaController method Erase
         /// </summary>
-        /// <param name="transportMedia"></param>
+        /// <param name="mediaDescriptor"></param>
         /// <returns>MediaControllerStatus</returns>
         public MediaControllerStatus Erase(MediaDescriptor mediaDescriptor)
         {
@@ -496,19 +496,19 @@ namespace Encore.BL.ComplianceInformation
                 guidSetting.CurrentValue = p.GUID;
                 deviceSettings.Add(SETTINGS_ATTRIBUTE_PATIENT_ID, guidSetting);
                
-                List<Setting> _settings = new List<Setting>();
+                List<Setting> settings = new List<Setting>();
                 DeviceRxData deviceRxData = new DeviceRxData();
                 deviceRxData.DeviceRxSettings.Add(deviceSettings);
                 // The settings are encoded for the media's transport type with "Unknown" passed as
                 // the second argument, producing a single STANDARD setting block.
-                _settings.Add(Encoder.Encoder.EncodeSettings(deviceRxData, "Unknown", MediaControllerSettingType.STANDARD, mediaDescriptor.TransportMedia));
+                settings.Add(Encoder.Encoder.EncodeSettings(deviceRxData, "Unknown", MediaControllerSettingType.STANDARD, mediaDescriptor.TransportMedia));
 
                 try
                 {
                     MediaController.MediaController mc = MediaController.MediaController.Factory();
                     // Only the patient GUID setting is written. The false flag is passed through
                     // unchanged to WriteSettings.
-                    result = mc.WriteSettings(mediaDescriptor.MediaID, _settings, false);
+                    result = mc.WriteSettings(mediaDescriptor.MediaID, settings, false);
                     
                 }
                 catch (EncoreNetException en)
@@ -563,21 +563,21 @@ namespace Encore.BL.ComplianceInformation
                 // Each patient's own timezone offset is used, so the two notes can show different
                 // calendar dates for the same interaction. For example, an interaction near
                 // midnight UTC may fall on different days for patients in different offsets.
-                double tofromPatientTimezoneOffset = of.GetTzOffsetByPatient(toPatientId).TimeZoneOffset;
+                double toPatientTimezoneOffset = of.GetTzOffsetByPatient(toPatientId).TimeZoneOffset;
                 double fromPatientTimezoneOffset = of.GetTzOffsetByPatient(fromPatientId).TimeZoneOffset;
-                DateTime interactionDate = Utilities.Utility.ToLocalTime(UnlocalizedInteractionDate, tofromPatientTimezoneOffset);
+                DateTime interactionDateForToPatient = Utilities.Utility.ToLocalTime(UnlocalizedInteractionDate, toPatientTimezoneOffset);
                 DateTime interactionDateForFromPatient = Utilities.Utility.ToLocalTime(UnlocalizedInteractionDate, fromPatientTimezoneOffset);
-                string frompatientname = Properties.Resources.EncorePro2_InteractionReassignFromPatientNote;
-                string topatientname = Properties.Resources.EncorePro2_InteractionReassignToPatientNote;
+                string fromPatientNoteFormat = Properties.Resources.EncorePro2_InteractionReassignFromPatientNote;
+                string toPatientNoteFormat = Properties.Resources.EncorePro2_InteractionReassignToPatientNote;
                 // Only {0} is filled, with the date part of the local interaction time. Any other
                 // text in the resource template, such as #PATNAME, is stored as written.
-                string notetext = string.Format(topatientname, interactionDate.Date);
-                string notetext1 = string.Format(frompatientname, interactionDateForFromPatient.Date);
+                string toPatientNoteText = string.Format(toPatientNoteFormat, interactionDateForToPatient.Date);
+                string fromPatientNoteText = string.Format(fromPatientNoteFormat, interactionDateForFromPatient.Date);
                 // eprincipal comes from an "as" cast. A principal that is not an EncorePrincipal
                 // makes this throw, which rolls back the transaction.
                 int personId = eprincipal.EncoreIdentity.UserId;
-                Encore.DataContainers.Communications.ClinicianNote clinicianNote_to = new Encore.DataContainers.Communications.ClinicianNote(personId, NoteType.COMPLIANCE, notetext, toPatientId);
-                Encore.DataContainers.Communications.ClinicianNote clinicianNote_from = new Encore.DataContainers.Communications.ClinicianNote(personId, NoteType.COMPLIANCE, notetext1, fromPatientId);
+                Encore.DataContainers.Communications.ClinicianNote clinicianNote_to = new Encore.DataContainers.Communications.ClinicianNote(personId, NoteType.COMPLIANCE, toPatientNoteText, toPatientId);
+                Encore.DataContainers.Communications.ClinicianNote clinicianNote_from = new Encore.DataContainers.Communications.ClinicianNote(personId, NoteType.COMPLIANCE, fromPatientNoteText, fromPatientId);
                 // A note that fails validation throws, so the reassignment commits only when both
                 // notes are stored.
                 ValidationResults vr = pf.AddNoteWithValidation(clinicianNote_to);
@@ -611,7 +611,7 @@ namespace Encore.BL.ComplianceInformation
         /// <summary>
         /// Validate the transport type
         /// </summary>
-        /// <param name="transportMedia"></param>
+        /// <param name="mediaDescriptor"></param>
         /// <returns>true if valid, else false</returns>
         private bool ValidateTransportType( MediaDescriptor mediaDescriptor)
         {
